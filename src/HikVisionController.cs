@@ -21,7 +21,7 @@ namespace IPCamReader.Controllers
 {
     /// <summary>
     /// Camera controller backed by the native HCNetSDK library; the SDK is initialised once per
-    /// process and shared by every instance through lockVar and isSDKInitialized.
+    /// process and shared by every instance through lockVar, isSDKInitialized and loggedInCount.
     /// </summary>
     public class HikVisionController : VideoControllerBase
     {
@@ -36,10 +36,14 @@ namespace IPCamReader.Controllers
         /// </summary>
         public static string lockVar = "";
         /// <summary>
-        /// Process-wide flag; StopVideo on any instance that calls NET_DVR_Cleanup resets it, so
-        /// the next StartVideo initialises the SDK again.
+        /// Process-wide flag; StopVideo on the last logged-in instance calls NET_DVR_Cleanup and
+        /// resets it, so the next StartVideo initialises the SDK again.
         /// </summary>
         public static bool isSDKInitialized = false;
+        /// <summary>
+        /// Number of instances logged in through the shared SDK, guarded by lockVar.
+        /// </summary>
+        private static int loggedInCount = 0;
         /// <summary>
         /// Native window that receives the decoded preview; its handle is passed to the SDK as the
         /// render target.
@@ -97,6 +101,10 @@ namespace IPCamReader.Controllers
                         if (this.LoggedInUserID >= 0)
                         {
                             this.isLogin = true;
+                            lock (lockVar)
+                            {
+                                HikVisionController.loggedInCount++;
+                            }
                         }
 
                     }
@@ -173,16 +181,17 @@ namespace IPCamReader.Controllers
             }
         }
         /// <summary>
-        /// Stops the preview, logs out, then cleans up the SDK; each step runs only if the previous
-        /// one succeeded, and nothing happens when no preview is open.
+        /// Stops the preview if one is open, logs out, then cleans up the SDK once no other instance
+        /// is logged in; each step runs only if the previous one succeeded, and nothing happens
+        /// when not logged in.
         /// </summary>
         public override async Task StopVideo()
         {
             try
             {
-                if (this.RealtimePlayHandle >= 0)
+                if (this.isLogin)
                 {
-                    if (await Task.Run(() => HCNetSDK.HCNetSDK.NET_DVR_StopRealPlay(this.RealtimePlayHandle)))
+                    if (this.RealtimePlayHandle < 0 || await Task.Run(() => HCNetSDK.HCNetSDK.NET_DVR_StopRealPlay(this.RealtimePlayHandle)))
                     {
                         this.RealtimePlayHandle = -1;
 
@@ -196,8 +205,8 @@ namespace IPCamReader.Controllers
                             lock (lockVar)
                             {
                                 // Cleanup is shared state, so it is done under the same lock as
-                                // initialisation.
-                                if (HikVisionController.isSDKInitialized && HCNetSDK.HCNetSDK.NET_DVR_Cleanup())
+                                // initialisation, and only by the last instance to log out.
+                                if (--HikVisionController.loggedInCount == 0 && HikVisionController.isSDKInitialized && HCNetSDK.HCNetSDK.NET_DVR_Cleanup())
                                 {
                                     HikVisionController.isSDKInitialized = false;
                                 }
@@ -214,12 +223,13 @@ namespace IPCamReader.Controllers
         }
         /// <summary>
         /// Saves a still from the live preview. If no preview was open, it starts one for the
-        /// capture and pauses it again afterwards.
+        /// capture and pauses it again afterwards. Throws IOException when no still was saved.
         /// </summary>
         public override async Task TakeSnapshot(string FilePath)
         {
 
             int oldHandle = this.RealtimePlayHandle;
+            bool captured = false;
 
             if (oldHandle < 0)
             {
@@ -230,7 +240,12 @@ namespace IPCamReader.Controllers
             {
                 if (this.RealtimePlayHandle >= 0)
                 {
-                    HCNetSDK.HCNetSDK.NET_DVR_CapturePicture(this.RealtimePlayHandle, FilePath);
+                    // A preview that has just started has no decoded frame yet, so the capture is
+                    // tried every 100 ms until it succeeds, for up to 5 s.
+                    for (int tries = 0; tries < 50 && !(captured = HCNetSDK.HCNetSDK.NET_DVR_CapturePicture(this.RealtimePlayHandle, FilePath)); tries++)
+                    {
+                        await Task.Delay(100);
+                    }
                 }
 
             }
@@ -245,19 +260,25 @@ namespace IPCamReader.Controllers
             if (oldHandle < 0)
             {
                 // The pause is queued to the UI thread after a 1000 ms delay, because pbCamera and
-                // the events belong to that thread; Wait only covers scheduling the BeginInvoke.
-                Task.Delay(1000).ContinueWith(t => wfh.Dispatcher.BeginInvoke(new Action(() =>
+                // the events belong to that thread; the await, which does not block the caller's
+                // thread, only covers scheduling the BeginInvoke.
+                await Task.Delay(1000).ContinueWith(t => wfh.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     PauseVideo();
 
-                }))).Wait();
+                })));
 
+            }
+
+            if (!captured)
+            {
+                throw new IOException("NET_DVR_CapturePicture fail: " + FilePath);
             }
         }
 
         /// <summary>
-        /// Asks the camera for a plate recognition result without any image buffers; an exception
-        /// gives "unknown".
+        /// Asks the camera for a plate recognition result without any image buffers; "NOTFOUND"
+        /// means the SDK call failed and an exception gives "unknown".
         /// </summary>
         public override void TakePlateSnapshot(out string PlateNumber)
         {
@@ -266,9 +287,9 @@ namespace IPCamReader.Controllers
                 HCNetSDK.HCNetSDK.NET_DVR_MANUALSNAP struSnap = new HCNetSDK.HCNetSDK.NET_DVR_MANUALSNAP();
                 HCNetSDK.HCNetSDK.NET_DVR_PLATE_RESULT struResult = new HCNetSDK.HCNetSDK.NET_DVR_PLATE_RESULT();
 
-                HCNetSDK.HCNetSDK.NET_DVR_ManualSnap(this.LoggedInUserID, ref struSnap, ref struResult);
+                bool snapped = HCNetSDK.HCNetSDK.NET_DVR_ManualSnap(this.LoggedInUserID, ref struSnap, ref struResult);
 
-                PlateNumber = struResult.struPlateInfo.sLicense;
+                PlateNumber = snapped ? struResult.struPlateInfo.sLicense : "NOTFOUND";
 
             }
             catch (Exception ex)
@@ -293,7 +314,8 @@ namespace IPCamReader.Controllers
                 struSnap.byOSDEnable = 1; //车牌贴边图是否保留 0-保留 1-不保留                
 
                 // Two 2 MB unmanaged buffers are given to the SDK to fill with images; they are
-                // freed on both the success and the failure path.
+                // freed on the success path, even when writing the image throws, and on the failure
+                // path.
                 struResult.pBuffer1 = Marshal.AllocHGlobal(2 * 1024 * 1024); // alloc buffer
                 struResult.pBuffer2 = Marshal.AllocHGlobal(2 * 1024 * 1024); // alloc buffer
 
@@ -301,20 +323,27 @@ namespace IPCamReader.Controllers
                 {
                     PlateNumber = struResult.struPlateInfo.sLicense;
 
-                    if (struResult.pBuffer1 != IntPtr.Zero && struResult.dwPicLen != 0)
+                    try
                     {
-                        FileStream fs = new FileStream(FilePath, FileMode.Create);
-                        // dwPicLen is the byte count the SDK wrote into pBuffer1, so only that
-                        // many bytes are copied out.
-                        int iLen = (int)struResult.dwPicLen;
-                        byte[] by = new byte[iLen];
-                        Marshal.Copy(struResult.pBuffer1, by, 0, iLen);
-                        fs.Write(by, 0, iLen);
-                        fs.Close();
+                        if (struResult.pBuffer1 != IntPtr.Zero && struResult.dwPicLen != 0)
+                        {
+                            using (FileStream fs = new FileStream(FilePath, FileMode.Create))
+                            {
+                                // dwPicLen is the byte count the SDK wrote into pBuffer1, so only that
+                                // many bytes are copied out.
+                                int iLen = (int)struResult.dwPicLen;
+                                byte[] by = new byte[iLen];
+                                Marshal.Copy(struResult.pBuffer1, by, 0, iLen);
+                                fs.Write(by, 0, iLen);
+                                fs.Close();
+                            }
+                        }
                     }
-
-                    Marshal.FreeHGlobal(struResult.pBuffer1);
-                    Marshal.FreeHGlobal(struResult.pBuffer2);
+                    finally
+                    {
+                        Marshal.FreeHGlobal(struResult.pBuffer1);
+                        Marshal.FreeHGlobal(struResult.pBuffer2);
+                    }
 
                 }
                 else
@@ -369,7 +398,7 @@ namespace IPCamReader.Controllers
             {
                 byte[] sData = new byte[dwBufSize];
                 Marshal.Copy(pBuffer, sData, 0, (Int32)dwBufSize);
-                FileStream fs = new FileStream("ÊµÊ±Á÷Êý¾Ý.ps", FileMode.Create);
+                FileStream fs = new FileStream("ÊµÊ±Á÷Êý¾Ý.ps", FileMode.Append);
                 int iLen = (int)dwBufSize;
                 fs.Write(sData, 0, iLen);
                 fs.Close();
