@@ -335,7 +335,6 @@ namespace IPCamReader.Controllers
                                 byte[] by = new byte[iLen];
                                 Marshal.Copy(struResult.pBuffer1, by, 0, iLen);
                                 fs.Write(by, 0, iLen);
-                                fs.Close();
                             }
                         }
                     }
