@@ -119,7 +119,7 @@ namespace IPCamReader.Controllers
                         // falls back to 1.
                         string strVal = !string.IsNullOrEmpty(ConfigurationManager.AppSettings["StreamType"]) ? ConfigurationManager.AppSettings["StreamType"] : "";
 
-                        streamType = (uint)(!string.IsNullOrEmpty(strVal) ? Convert.ToUInt32(strVal) : 1);
+                        streamType = !string.IsNullOrEmpty(strVal) ? Convert.ToUInt32(strVal) : 1;
                     }
                     catch
                     {
@@ -136,11 +136,9 @@ namespace IPCamReader.Controllers
                     lpPreviewInfo.byProtoType = 0;//应用层取流协议：0-私有协议，1-RTSP协议                                
                     lpPreviewInfo.byPreviewMode = 0; // normal preview
 
-                    var IntPtr_User = new IntPtr();
-
                     // A negative handle means the preview did not start; in that case no event is
                     // raised.
-                    await Task.Run(() => this.RealtimePlayHandle = HCNetSDK.HCNetSDK.NET_DVR_RealPlay_V40(this.LoggedInUserID, ref lpPreviewInfo, null, IntPtr_User));
+                    await Task.Run(() => this.RealtimePlayHandle = HCNetSDK.HCNetSDK.NET_DVR_RealPlay_V40(this.LoggedInUserID, ref lpPreviewInfo, null, IntPtr.Zero));
                     if (this.RealtimePlayHandle >= 0)
                     {
                         RaiseVideoPlayStarted();
