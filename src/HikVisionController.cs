@@ -317,7 +317,7 @@ namespace IPCamReader.Controllers
                 struResult.pBuffer1 = Marshal.AllocHGlobal(2 * 1024 * 1024); // alloc buffer
                 struResult.pBuffer2 = Marshal.AllocHGlobal(2 * 1024 * 1024); // alloc buffer
 
-                if (HCNetSDK.HCNetSDK.NET_DVR_ManualSnap(LoggedInUserID, ref struSnap, ref struResult) == true)
+                if (HCNetSDK.HCNetSDK.NET_DVR_ManualSnap(LoggedInUserID, ref struSnap, ref struResult))
                 {
                     PlateNumber = struResult.struPlateInfo.sLicense;
 
@@ -381,7 +381,7 @@ namespace IPCamReader.Controllers
             }
             else
             {
-                return (Convert.ToInt32(instance));
+                return Convert.ToInt32(instance);
             }
 
         }
@@ -396,8 +396,7 @@ namespace IPCamReader.Controllers
                 byte[] sData = new byte[dwBufSize];
                 Marshal.Copy(pBuffer, sData, 0, (Int32)dwBufSize);
                 FileStream fs = new FileStream("ÊµÊ±Á÷Êý¾Ý.ps", FileMode.Append);
-                int iLen = (int)dwBufSize;
-                fs.Write(sData, 0, iLen);
+                fs.Write(sData, 0, sData.Length);
                 fs.Close();
             }
 
