@@ -312,17 +312,16 @@ namespace IPCamReader.Controllers
                 struSnap.byOSDEnable = 1; //车牌贴边图是否保留 0-保留 1-不保留                
 
                 // Two 2 MB unmanaged buffers are given to the SDK to fill with images; they are
-                // freed on the success path, even when writing the image throws, and on the failure
-                // path.
+                // freed on both the success and the failure path, even when writing the image throws.
                 struResult.pBuffer1 = Marshal.AllocHGlobal(2 * 1024 * 1024); // alloc buffer
                 struResult.pBuffer2 = Marshal.AllocHGlobal(2 * 1024 * 1024); // alloc buffer
 
-                if (HCNetSDK.HCNetSDK.NET_DVR_ManualSnap(LoggedInUserID, ref struSnap, ref struResult))
+                try
                 {
-                    PlateNumber = struResult.struPlateInfo.sLicense;
-
-                    try
+                    if (HCNetSDK.HCNetSDK.NET_DVR_ManualSnap(LoggedInUserID, ref struSnap, ref struResult))
                     {
+                        PlateNumber = struResult.struPlateInfo.sLicense;
+
                         if (struResult.pBuffer1 != IntPtr.Zero && struResult.dwPicLen != 0)
                         {
                             using (FileStream fs = new FileStream(FilePath, FileMode.Create))
@@ -335,28 +334,25 @@ namespace IPCamReader.Controllers
                                 fs.Write(by, 0, iLen);
                             }
                         }
-                    }
-                    finally
-                    {
-                        Marshal.FreeHGlobal(struResult.pBuffer1);
-                        Marshal.FreeHGlobal(struResult.pBuffer2);
-                    }
 
+                    }
+                    else
+                    {
+                        // Must be read right after the failed call, before another SDK call overwrites
+                        // the error code.
+                        uint iErr = HCNetSDK.HCNetSDK.NET_DVR_GetLastError();
+
+                        string str = "NET_DVR_ManualSnap fail, Err：" + iErr;
+
+                        File.AppendAllText(Path.GetDirectoryName(FilePath) + "\\AnprError.txt", str);
+
+                        PlateNumber = "NOTFOUND";
+                    }
                 }
-                else
+                finally
                 {
                     Marshal.FreeHGlobal(struResult.pBuffer1);
                     Marshal.FreeHGlobal(struResult.pBuffer2);
-
-                    // Must be read right after the failed call, before another SDK call overwrites
-                    // the error code.
-                    uint iErr = HCNetSDK.HCNetSDK.NET_DVR_GetLastError();
-
-                    string str = "NET_DVR_ManualSnap fail, Err：" + iErr;
-
-                    File.AppendAllText(Path.GetDirectoryName(FilePath) + "\\AnprError.txt", str);
-
-                    PlateNumber = "NOTFOUND";
                 }
             }
             catch (Exception ex)
